@@ -95,11 +95,11 @@ namespace ValheimTwitch.Commands
         /// Coerces an optional integer payload value into the supplied range. Non-numeric
         /// values are reported as validation failures.
         /// </summary>
-        public static bool TryGetInt(JObject p, string key, int min, int max, out int value, out string error)
+        public static bool TryGetInt(JObject p, string key, int minimum, int maximum, out int value, out string error)
         {
             // When omitted, the value is max(min, 1).
             // Explicit out-of-range payloads are clamped rather than rejected.
-            value = Math.Max(min, 1);
+            value = Math.Max(minimum, 1);
             error = null;
 
             JToken token = p?[key];
@@ -114,7 +114,7 @@ namespace ValheimTwitch.Commands
             }
 
             // Clamping with min 0 and max 3600 turns 5000 into 3600 and -5 into 0.
-            value = Math.Min(Math.Max(token.Value<int>(), min), max);
+            value = Math.Min(Math.Max(token.Value<int>(), minimum), maximum);
             return true;
         }
     }

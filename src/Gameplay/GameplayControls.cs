@@ -98,6 +98,77 @@ namespace ValheimTwitch.Gameplay
             return CommandResult.Ok("Killed " + killed + " enemies.");
         }
 
+        // ---------------- Spawning ----------------
+
+        public CommandResult SpawnItem(string itemName, int amount, ItemDeliveryMethod delivery)
+        {
+            Player player;
+            string error;
+            if (!TryGetLocalPlayer(out player, out error)) return CommandResult.Fail(error);
+
+            GameObject prefab = ObjectDB.instance != null ? ObjectDB.instance.GetItemPrefab(itemName) : null;
+            if (prefab == null || prefab.GetComponent<ItemDrop>() == null) return CommandResult.Fail("Unknown item '" + itemName + "'.");
+
+            if (delivery == ItemDeliveryMethod.Inventory)
+            {
+                if (!player.GetInventory().AddItem(prefab, amount)) return CommandResult.Fail("Not enough room in the inventory for " + amount + "x " + itemName + ".");
+                return CommandResult.Ok("Added " + amount + "x " + itemName + " to the inventory.");
+            }
+
+            // Ground delivery drops one stack 2 m in front of the player.
+            Vector3 position = player.transform.position + player.transform.forward * 2.0f;
+            position.y = (ZoneSystem.instance != null ? ZoneSystem.instance.GetGroundHeight(position) : player.transform.position.y) + 0.5f;
+            ItemDrop dropped = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<ItemDrop>();
+            dropped.m_itemData.m_stack = amount;
+            return CommandResult.Ok("Dropped " + amount + "x " + itemName + " on the ground.");
+        }
+
+        /// <summary>
+        /// Spawns amount creatures in a ring around the local player, each at the given level and,
+        /// when a viewer is given, named after the viewer.
+        /// </summary>
+        public CommandResult SpawnCreature(string creatureName, int amount, int level, string viewer)
+        {
+            Player player;
+            string error;
+            if (!TryGetLocalPlayer(out player, out error)) return CommandResult.Fail(error);
+
+            GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(creatureName) : null;
+            if (prefab == null || prefab.GetComponent<Character>() == null) return CommandResult.Fail("Unknown creature '" + creatureName + "'.");
+
+            Vector3 forward = player.transform.forward;
+            forward.y = 0f;
+            for (int i = 0; i < amount; i++)
+            {
+                Vector3 position = player.transform.position + Quaternion.Euler(0f, i * 360f / amount, 0f) * forward * 5.0f;
+                if (ZoneSystem.instance != null) position.y = ZoneSystem.instance.GetGroundHeight(position);
+                Character character = Object.Instantiate(prefab, position, Quaternion.identity).GetComponent<Character>();
+                character.SetLevel(level);
+                if (!string.IsNullOrEmpty(viewer)) character.m_name = viewer;
+            }
+
+            string named = string.IsNullOrEmpty(viewer) ? "" : " named '" + viewer + "'";
+            return CommandResult.Ok("Spawned " + amount + "x " + creatureName + " (level " + level + ")" + named + ".");
+        }
+
+        /// <summary>Starts the named random event at the local player, or a random one when raid is null or empty.</summary>
+        public CommandResult StartRaid(string raid)
+        {
+            Player player;
+            string error;
+            if (!TryGetLocalPlayer(out player, out error)) return CommandResult.Fail(error);
+            if (RandEventSystem.instance == null) return CommandResult.Fail("No world is loaded.");
+
+            List<string> names = RandEventSystem.instance.m_events.ConvertAll(delegate(RandomEvent value) { return value.m_name; });
+            if (names.Count == 0) return CommandResult.Fail("This world has no raids.");
+
+            string name = string.IsNullOrEmpty(raid) ? names[Random.Range(0, names.Count)] : names.Find(delegate(string value) { return string.Equals(value, raid, System.StringComparison.OrdinalIgnoreCase); });
+            if (name == null) return CommandResult.Fail("Unknown raid '" + raid + "'. Available: " + string.Join(", ", names) + ".");
+
+            RandEventSystem.instance.SetRandomEventByName(name, player.transform.position);
+            return CommandResult.Ok("Raid '" + name + "' started.");
+        }
+
         // ---------------- Player gameplay ----------------
 
         public CommandResult HealPlayer()
@@ -153,9 +224,9 @@ namespace ValheimTwitch.Gameplay
             foreach (ItemDrop.ItemData item in player.GetInventory().GetAllItems())
             {
                 bool include = true;
-                // Weapons takes weapons only. Equipped takes weapons plus anything equipped. Any
+                // Hand takes weapons only. Equipped takes weapons plus anything equipped. Any
                 // other scope takes every item.
-                if (scope == InventoryDropScope.Weapons)
+                if (scope == InventoryDropScope.Hand)
                 {
                     include = item.IsWeapon();
                 }
