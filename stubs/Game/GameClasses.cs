@@ -108,6 +108,13 @@ public class ZNetView : MonoBehaviour
             m_zdo = m_initZDO;
             return;
         }
+        // An object has one network identity, however many views it carries.
+        ZNetView first = GetComponent<ZNetView>();
+        if (first != this && first.IsValid())
+        {
+            m_zdo = first.m_zdo;
+            return;
+        }
         string prefabName = name.EndsWith("(Clone)") ? name.Substring(0, name.Length - 7) : name;
         m_zdo = ZDO.Create(prefabName.GetStableHashCode(), transform.position, transform.rotation, m_persistent);
     }
