@@ -44,8 +44,9 @@ namespace ValheimTwitch.Tests
             using (var s = new Session(botArgs: "--no-hello", waitSubscribed: false))
             {
                 s.Game.WaitFor("waiting for Hello");
-                Assert.Equal(0, s.Game.Count("Subscribed"));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
                 s.Game.WaitFor("assuming a legacy Streamer.bot server", 6);
+                Assert.True(clock.Elapsed.TotalSeconds > 2.5);
                 s.Game.WaitFor("Subscribed to Streamer.bot events");
             }
         }

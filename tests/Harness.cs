@@ -103,12 +103,14 @@ namespace ValheimTwitch.Tests
     {
         internal readonly Proc Bot;
         internal readonly Proc Game;
-        internal readonly string Dir = Path.Combine(Path.GetTempPath(), "vt-test-" + Guid.NewGuid().ToString("N"));
+        internal readonly string Dir;
         internal readonly int Port = Proc.FreePort();
+        internal bool KeepDir;
 
-        /// <summary>Config holds extra "[Section]" lines for the mod's config file.</summary>
-        internal Session(string config = "", string botArgs = "", bool waitSubscribed = true)
+        /// <summary>Config holds extra "[Section]" lines for the mod's config file; dir reuses an earlier session's folder.</summary>
+        internal Session(string config = "", string botArgs = "", bool waitSubscribed = true, string dir = null)
         {
+            Dir = dir ?? Path.Combine(Path.GetTempPath(), "vt-test-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(Dir, "BepInEx/config"));
             WriteConfig(config);
             Bot = Proc.Bot(Port, botArgs);
@@ -130,7 +132,7 @@ namespace ValheimTwitch.Tests
         {
             Game.Send("state");
             string line = Game.WaitFor("[State] " + name);
-            Game.WaitFor("[State] picker");
+            if (name != "picker") Game.WaitFor("[State] picker");
             return line.Substring(line.IndexOf(name, StringComparison.Ordinal) + name.Length).Trim(' ', ':');
         }
 
@@ -138,6 +140,7 @@ namespace ValheimTwitch.Tests
         {
             Game.Dispose();
             Bot.Dispose();
+            if (KeepDir) return;
             try { Directory.Delete(Dir, true); }
             catch (IOException) { }
         }
