@@ -27,12 +27,19 @@ namespace ValheimTwitch.Tests
                 RedirectStandardOutput = true,
                 RedirectStandardError = true
             };
-            _process = new Process { StartInfo = info };
-            _process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-            _process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
-            _process.Start();
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
+            _process = Process.Start(info);
+            Read(_process.StandardOutput);
+            Read(_process.StandardError);
+        }
+
+        /// <summary>Reads on a thread of its own, so that lines arrive when printed.</summary>
+        private void Read(StreamReader reader)
+        {
+            new Thread(() =>
+            {
+                string line;
+                while ((line = reader.ReadLine()) != null) lock (_lines) _lines.Add(line);
+            }) { IsBackground = true }.Start();
         }
 
         internal static Proc Game(string dir) => new Proc(Path.Combine(Root, "stubs/Game/bin/Debug/net48/Game.exe"), "\"" + Path.Combine(Root, "src/bin/Debug/net48") + "\"", dir);
