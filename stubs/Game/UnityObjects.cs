@@ -35,22 +35,21 @@ namespace UnityEngine
         public override int GetHashCode() => base.GetHashCode();
         public override string ToString() => name;
 
-        public static T Instantiate<T>(T original) where T : Object
-        {
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            GameObject copy = GameObject.Clone(source, null);
-            copy.name = source.name + "(Clone)";
-            copy.ActivateIfNeeded();
-            return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
-        }
+        public static T Instantiate<T>(T original) where T : Object => Copy(original, null, Quaternion.identity);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Copy(original, position, rotation);
+
+        /// <summary>A live copy, placed before it wakes when a position is given.</summary>
+        private static T Copy<T>(T original, Vector3? position, Quaternion rotation) where T : Object
         {
             GameObject source = original as GameObject ?? (original as Component)?.gameObject;
             GameObject copy = GameObject.Clone(source, null);
             copy.name = source.name + "(Clone)";
-            copy.transform.position = position;
-            copy.transform.rotation = rotation;
+            if (position.HasValue)
+            {
+                copy.transform.position = position.Value;
+                copy.transform.rotation = rotation;
+            }
             copy.ActivateIfNeeded();
             return original is GameObject ? copy as T : copy.GetComponent(original.GetType()) as T;
         }
