@@ -79,6 +79,12 @@ namespace ValheimTwitch.Tests
                 s.Game.Send("wait 3");
                 Assert.Equal("none; Bjorn: none", s.State("effects"));
                 Assert.StartsWith("99/100", s.State("health"));
+                // Burning ends by itself after 2 s; the drain stops with it.
+                s.Custom("{\"command\":\"status\",\"status\":\"burning\",\"duration\":10}");
+                s.Game.WaitFor("Applied burning to the local player for 10s.");
+                s.Game.Send("wait 4");
+                Assert.Equal("none; Bjorn: none", s.State("effects"));
+                Assert.StartsWith("98/100", s.State("health"));
             }
         }
 
@@ -206,8 +212,12 @@ namespace ValheimTwitch.Tests
                 s.Game.WaitFor("Command 'item' failed: Gameplay commands are disabled in the configuration.");
                 s.Custom("{\"command\":\"weather\",\"weather\":\"rain\"}");
                 s.Game.WaitFor("Command 'weather' failed: Gameplay commands are disabled in the configuration.");
+                s.Game.Send("hit 30");
+                s.Custom("{\"command\":\"heal\"}");
+                s.Game.WaitFor("Command 'heal' failed: Gameplay commands are disabled in the configuration.");
                 Assert.StartsWith("Wood x20,", s.State("inventory"));
                 Assert.Equal("Clear", s.State("weather"));
+                Assert.StartsWith("70/100", s.State("health"));
             }
         }
     }

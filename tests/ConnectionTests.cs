@@ -67,10 +67,7 @@ namespace ValheimTwitch.Tests
         public void DoActionReachesStreamerBotAndDescribeStatusFollowsTheConnection()
         {
             int port = Proc.FreePort();
-            string cfg = Path.Combine(Path.GetTempPath(), "vt-client-" + port + ".cfg");
-            File.WriteAllText(cfg, "[WebSocket]\nPort = " + port + "\nAutoReconnect = true\nReconnectDelay = 30\n");
-            typeof(ValheimTwitchPlugin).GetField("Log", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new ManualLogSource("test"));
-            var client = new StreamerBotClient(new ModConfig(new ConfigFile(cfg)));
+            var client = NewClient(port, 30);
             string endpoint = "127.0.0.1:" + port;
             using (Proc bot = Proc.Bot(port))
             {
@@ -91,6 +88,37 @@ namespace ValheimTwitch.Tests
                 client.Close();
                 Assert.StartsWith("Not connected to Streamer.bot at " + endpoint + ". Connection closed (code", client.DescribeStatus());
             }
+        }
+
+        [Fact]
+        public void ConnectRightAfterCloseIgnoresTheOldSocketsClose()
+        {
+            int port = Proc.FreePort();
+            var client = NewClient(port, 0);
+            using (Proc bot = Proc.Bot(port))
+            {
+                bot.WaitFor("Listening");
+                client.Connect();
+                Pump(client, () => client.IsSubscribed);
+                client.Close();
+                // The old socket's close callback is queued before the new Connect.
+                Thread.Sleep(500);
+                client.Connect();
+                Pump(client, () => client.IsSubscribed);
+                Thread.Sleep(500);
+                Assert.Equal(2, bot.Count("Client connected."));
+                Assert.Null(client.LastError);
+                client.Close();
+            }
+        }
+
+        /// <summary>A client run directly against the Streamer.bot stand-in on the given port.</summary>
+        private static StreamerBotClient NewClient(int port, int reconnectDelay)
+        {
+            string cfg = Path.Combine(Path.GetTempPath(), "vt-client-" + port + ".cfg");
+            File.WriteAllText(cfg, "[WebSocket]\nPort = " + port + "\nAutoReconnect = true\nReconnectDelay = " + reconnectDelay + "\n");
+            typeof(ValheimTwitchPlugin).GetField("Log", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, new ManualLogSource("test"));
+            return new StreamerBotClient(new ModConfig(new ConfigFile(cfg)));
         }
 
         private static void Pump(StreamerBotClient client, System.Func<bool> done)

@@ -173,9 +173,10 @@ namespace ValheimTwitch.Gameplay
 
         public CommandResult HealPlayer()
         {
-            Player player = Player.m_localPlayer;
+            Player player;
+            string error;
             // A local player is required, because healing only touches Player.m_localPlayer.
-            if (player == null) return CommandResult.Fail("No local player yet.");
+            if (!TryGetLocalPlayer(out player, out error)) return CommandResult.Fail(error);
 
             player.SetHealth(player.GetMaxHealth());
             return CommandResult.Ok("Healed to full.");
@@ -445,6 +446,14 @@ namespace ValheimTwitch.Gameplay
                 // Unity's overloaded == also treats destroyed players as null, so their entries
                 // are dropped.
                 if (player == null)
+                {
+                    TimedStatuses.RemoveAt(i);
+                    continue;
+                }
+
+                // An effect that the game has already ended, by its own lifetime or otherwise,
+                // drains no more.
+                if (player.GetSEMan() == null || !player.GetSEMan().HaveStatusEffect(entry.Effect.NameHash()))
                 {
                     TimedStatuses.RemoveAt(i);
                     continue;

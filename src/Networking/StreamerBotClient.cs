@@ -135,13 +135,14 @@ namespace ValheimTwitch.Networking
             string url = $"ws://{_config.WebSocketHost.Value}:{_config.WebSocketPort.Value}{GetEndpoint()}";
             _ws = new WebSocket(url);
             // websocket-sharp raises these callbacks on its own threads. Enqueuing them keeps the
-            // flag and state fields out of concurrent access.
-            _ws.OnOpen += (sender, args) => MainThreadDispatcher.Enqueue(OnOpen);
+            // flag and state fields out of concurrent access. A callback from an earlier socket
+            // that runs after a new Connect is dropped, so it can't touch the new connection.
+            _ws.OnOpen += (sender, args) => MainThreadDispatcher.Enqueue(() => { if (sender == _ws) OnOpen(); });
             // Binary frames are decoded as UTF-8, so JSON sent in either frame kind reaches the
             // parser.
-            _ws.OnMessage += (sender, args) => MainThreadDispatcher.Enqueue(() => OnMessage(args.IsText ? args.Data : Encoding.UTF8.GetString(args.RawData)));
-            _ws.OnClose += (sender, args) => MainThreadDispatcher.Enqueue(() => OnClosed(args.Code, args.Reason));
-            _ws.OnError += (sender, args) => MainThreadDispatcher.Enqueue(() => OnError(args.Message));
+            _ws.OnMessage += (sender, args) => MainThreadDispatcher.Enqueue(() => { if (sender == _ws) OnMessage(args.IsText ? args.Data : Encoding.UTF8.GetString(args.RawData)); });
+            _ws.OnClose += (sender, args) => MainThreadDispatcher.Enqueue(() => { if (sender == _ws) OnClosed(args.Code, args.Reason); });
+            _ws.OnError += (sender, args) => MainThreadDispatcher.Enqueue(() => { if (sender == _ws) OnError(args.Message); });
 
             _state = ClientState.Connecting;
             LogInfo($"Connecting to Streamer.bot at {_config.WebSocketHost.Value}:{_config.WebSocketPort.Value} ...");

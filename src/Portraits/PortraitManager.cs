@@ -210,8 +210,19 @@ namespace ValheimTwitch.Portraits
                 try
                 {
                     using (WebClient client = new WebClient())
+                    using (Stream stream = client.OpenRead(url))
+                    using (MemoryStream buffer = new MemoryStream())
                     {
-                        byte[] bytes = client.DownloadData(url);
+                        // Reading stops once the body passes the cap, so OnDownloaded refuses an
+                        // oversized image without all of it being held in memory.
+                        byte[] chunk = new byte[81920];
+                        int read;
+                        while (buffer.Length <= MaxImageBytes && (read = stream.Read(chunk, 0, chunk.Length)) > 0)
+                        {
+                            buffer.Write(chunk, 0, read);
+                        }
+
+                        byte[] bytes = buffer.ToArray();
                         MainThreadDispatcher.Enqueue(() => OnDownloaded(url, bytes));
                     }
                 }

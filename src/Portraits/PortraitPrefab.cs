@@ -79,8 +79,11 @@ internal static class PortraitPrefab
         piece.m_placeEffect = new EffectList();
         piece.m_canRotate = true;
 
-        // Persistent, so the placed piece and its viewer strings are saved with the world.
+        // Persistent, so the placed piece and its viewer strings are saved with the world. The
+        // clone is still active here, so initialisation is disabled again while the view is added.
+        ZNetView.m_forceDisableInit = true;
         var nview = go.AddComponent<ZNetView>();
+        ZNetView.m_forceDisableInit = false;
         nview.m_type = ZDO.ObjectType.Default;
         nview.m_persistent = true;
         var portrait = go.AddComponent<Portrait>();
@@ -166,7 +169,10 @@ internal static class PortraitPrefab
         piece.m_placeEffect = new EffectList();
         piece.m_canRotate = true;
 
+        // The tile is active here, so the view is added with initialisation disabled.
+        ZNetView.m_forceDisableInit = true;
         var nview = go.AddComponent<ZNetView>();
+        ZNetView.m_forceDisableInit = false;
         nview.m_type = ZDO.ObjectType.Default;
         nview.m_persistent = true;
         go.AddComponent<Portrait>();

@@ -289,6 +289,10 @@ public class UIGroupHandler : MonoBehaviour
 
 public class StatusEffect : ScriptableObject
 {
+    /// <summary>Seconds the effect lasts by itself; 0 keeps it until it is removed.</summary>
+    public float m_ttl;
+
+    public int NameHash() => name.GetStableHashCode();
 }
 
 public class ObjectDB : MonoBehaviour
@@ -303,16 +307,26 @@ public class ObjectDB : MonoBehaviour
 public class SEMan
 {
     private readonly List<StatusEffect> m_statusEffects = new List<StatusEffect>();
+    private readonly Dictionary<string, float> m_endTimes = new Dictionary<string, float>();
 
     public StatusEffect AddStatusEffect(StatusEffect statusEffect, bool resetTime = false, int itemLevel = 0, float skillLevel = 0f, long attackerID = 0)
     {
         if (!m_statusEffects.Any(s => s.name == statusEffect.name)) m_statusEffects.Add(statusEffect);
+        if (statusEffect.m_ttl > 0f) m_endTimes[statusEffect.name] = Time.time + statusEffect.m_ttl;
         return statusEffect;
     }
 
+    public bool HaveStatusEffect(int nameHash) => GetStatusEffects().Any(s => s.NameHash() == nameHash);
+
     public bool RemoveStatusEffect(StatusEffect se, bool quiet = false) => m_statusEffects.RemoveAll(s => s.name == se.name) > 0;
     public void RemoveAllStatusEffects(bool quiet = false) => m_statusEffects.Clear();
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
+
+    /// <summary>An effect with a lifetime of its own ends when that runs out.</summary>
+    public List<StatusEffect> GetStatusEffects()
+    {
+        m_statusEffects.RemoveAll(s => m_endTimes.TryGetValue(s.name, out float end) && Time.time >= end);
+        return m_statusEffects;
+    }
 }
 
 // ---------------- Items ----------------

@@ -36,7 +36,7 @@ internal static class World
         ObjectDB db = root.AddComponent<ObjectDB>();
         db.m_items.AddRange(Prefabs.Values.Where(p => p.GetComponent<ItemDrop>() != null));
         foreach (string effect in new[] { "Frost", "Poison", "Tared", "Burning", "Wet", "Smoked", "SE_Rested", "SE_Shield" })
-            db.m_StatusEffects.Add(new StatusEffect { name = effect });
+            db.m_StatusEffects.Add(new StatusEffect { name = effect, m_ttl = effect == "Burning" ? 2f : 0f });
         ZNetScene scene = root.AddComponent<ZNetScene>();
         scene.m_prefabs.AddRange(Prefabs.Values);
         scene.m_prefabs.Add(hammerTable.gameObject);
