@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace ValheimTwitch.Portraits;

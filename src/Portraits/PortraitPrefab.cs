@@ -1,4 +1,3 @@
-using Jotunn.Managers;
 using UnityEngine;
 
 namespace ValheimTwitch.Portraits;
