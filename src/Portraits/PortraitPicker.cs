@@ -79,7 +79,7 @@ internal class PortraitPicker : MonoBehaviour
     private void Update()
     {
         if (_target == null) return;
-        if (_target == null || Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
+        if (Input.GetKeyDown(KeyCode.Escape)) { Close(); return; }
         // Closes when the local player is gone or more than CloseDistance from the frame. At 12.5
         // m it closes; at 11.9 m it stays open.
         var player = Player.m_localPlayer;
@@ -207,7 +207,7 @@ internal class PortraitPicker : MonoBehaviour
             var empty = gui.CreateText("No viewers registered yet.\nSend a viewer_portrait command from Streamer.bot.",
                 content.transform, new Vector2(0f, 1f), new Vector2(1f, 1f), Vector2.zero, gui.AveriaSerif, 16, Color.white,
                 false, Color.black, PanelWidth - 120f, 60f, false);
-            _rows.Add(empty.gameObject);
+            _rows.Add(empty);
         }
         // Forces the layout now so the content height is final before the list scrolls to the top
         // (1) and the height is logged.
