@@ -427,8 +427,7 @@ namespace ValheimTwitch.Gameplay
         private static List<Player> GetAllPlayers()
         {
             List<Player> players = new List<Player>();
-            Player[] allPlayers = Object.FindObjectsOfType<Player>();
-            foreach (Player player in allPlayers)
+            foreach (Player player in Object.FindObjectsOfType<Player>())
             {
                 if (player != null) players.Add(player);
             }
@@ -520,8 +519,7 @@ namespace ValheimTwitch.Gameplay
 
         private static IEnumerable<string> GameStatusNames()
         {
-            StatusEffect[] all = Resources.FindObjectsOfTypeAll<StatusEffect>();
-            foreach (StatusEffect value in all)
+            foreach (StatusEffect value in Resources.FindObjectsOfTypeAll<StatusEffect>())
             {
                 // Only names starting with "SE_" are listed, for the error message.
                 if (value != null && value.name.StartsWith("SE_", System.StringComparison.OrdinalIgnoreCase)) yield return value.name;
