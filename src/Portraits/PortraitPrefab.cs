@@ -227,8 +227,8 @@ internal static class PortraitPrefab
         material.SetTextureScale("_MainTex", Vector2.one);
         material.SetTextureOffset("_MainTex", Vector2.zero);
         // This property exists only on some shaders, so it is set only when present.
-        if (material.HasProperty("_MainTexSt"))
-            material.SetVector("_MainTexSt", new Vector4(1f, 1f, 0f, 0f));
+        if (material.HasProperty("_MainTex_ST"))
+            material.SetVector("_MainTex_ST", new Vector4(1f, 1f, 0f, 0f));
     }
 
     /// <summary>Plain grey texture shown while no viewer picture is assigned.</summary>
