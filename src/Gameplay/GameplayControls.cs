@@ -462,7 +462,7 @@ namespace ValheimTwitch.Gameplay
                 // final frame.
                 if (entry.Expires >= 0f && Time.time >= entry.Expires)
                 {
-                    if (player.GetSEMan() != null) player.GetSEMan().RemoveStatusEffect(entry.Effect, true);
+                    player.GetSEMan().RemoveStatusEffect(entry.Effect, true);
                     TimedStatuses.RemoveAt(i);
                     continue;
                 }
